@@ -192,6 +192,10 @@ namespace mtelnet
 		}
 		private void textBox_key_KeyDown(object sender, System.Windows.Forms.KeyEventArgs e)
 		{
+			// Digits, on the top row or the keypad, and Back pass; KeyPress refuses any other key.
+			nonNumberEntered = !((e.KeyCode >= Keys.D0 && e.KeyCode <= Keys.D9)
+				|| (e.KeyCode >= Keys.NumPad0 && e.KeyCode <= Keys.NumPad9)
+				|| e.KeyCode == Keys.Back);
 		}
 
 		private void textBox_key_KeyPress(object sender, System.Windows.Forms.KeyPressEventArgs e)

@@ -388,8 +388,12 @@ namespace mtelnet
                         iac_manner = ch;
                     else if (ch == IAC)
                     {
-                        // A second IAC keeps the parser in command mode and is consumed, not
-                        // passed on as data.
+                        // IAC IAC is the data byte 255 (RFC 854): the second IAC goes on as data.
+                        if (iac_mode)
+                        {
+                            iac_mode = false;
+                            return false;
+                        }
                         iac_mode = true;
                     }
                     else if (ch == TN_DM)

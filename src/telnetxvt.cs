@@ -96,6 +96,7 @@ namespace mtelnet
 		private int          stateevent;
 		public int xcor, ycor;
 		private byte[] ppbuf  = new byte[400];    // print (aux) buffer
+		private System.IO.FileStream aux_port;
 		//
 		private Form1 m_form;
 		private int p_xcor;
@@ -170,10 +171,32 @@ namespace mtelnet
 			}
 		}
 
+		/// <summary>
+		/// Prints one line, the first nLength bytes and CR LF, to the aux port; false when that fails.
+		/// </summary>
 		public Boolean Sendaux(byte[] dat, int nLength)
 		{
 			Boolean ret = true;
+			try
+			{
+				aux_write(dat, nLength);
+				aux_write(new byte[] { CR, LF }, 2);
+			}
+			catch (Exception)
+			{
+				ret = false;
+			}
 			return ret;
+		}
+
+		// The aux port (Form1.param_auxport, a file or device) is opened for append on first use.
+		private void aux_write(byte[] dat, int nLength)
+		{
+			if (aux_port == null)
+			{
+				aux_port = new System.IO.FileStream(m_form.param_auxport, System.IO.FileMode.Append);
+			}
+			aux_port.Write(dat, 0, nLength);
 		}
 
 		private byte[] StrToByteArray2(String dat)
@@ -306,7 +329,17 @@ namespace mtelnet
 			return null;
 		}
 
-		private void do_raw_print(byte ch) {}
+		private void do_raw_print(byte ch)
+		{
+			try
+			{
+				aux_write(new byte[] { ch }, 1);
+			}
+			catch (Exception)
+			{
+				// Like Sendaux, a failed print loses the byte and the terminal goes on.
+			}
+		}
 
 		/// <summary>
 		/// write byte
@@ -2045,7 +2078,14 @@ namespace mtelnet
 			}
 		}
 
-		private void printflush() {}
+		private void printflush()
+		{
+			if (aux_port != null)
+			{
+				aux_port.Close();
+				aux_port = null;
+			}
+		}
 		public class MessageBeep
 		{
 			[DllImport("coredll.dll", EntryPoint = "MessageBeep", SetLastError = true)]
