@@ -138,7 +138,8 @@ namespace mtelnet.tests
 				{
 					closed.Add(top);
 					seen.Add(top.Text);
-					top.Close();
+					// After this tick: closing may open the next dialog, which a later tick closes.
+					top.BeginInvoke(new MethodInvoker(top.Close));
 				}
 			};
 			timer.Start();
