@@ -447,6 +447,8 @@ namespace mtelnet
 
 		private void connect()
 		{
+			// Each connection negotiates its Telnet options afresh.
+			m_netop = new netop(this);
 			mytcp.connect(param_host, param_port);
 			keep_alive_timer.Enabled = true;
 		}

@@ -105,6 +105,22 @@ namespace mtelnet.tests
 		}
 
 		[Fact]
+		public void disconnect_and_connect_from_the_menu_negotiate_afresh()
+		{
+			using (host h = new host())
+			{
+				Form1 form = h.connect(new Form1());
+				h.send(IAC + DO + TERMTYPE);
+				h.expect(IAC + WILL + TERMTYPE);
+				form.Menu.MenuItems[1].PerformClick();
+				harness.pump(() => harness.screen(form).Contains("Connection closed"));
+				h.accept(() => form.Menu.MenuItems[0].PerformClick());
+				h.send(IAC + DO + TERMTYPE);
+				h.expect(IAC + WILL + TERMTYPE);
+			}
+		}
+
+		[Fact]
 		public void the_host_closing_is_shown_and_a_refused_connection_fails()
 		{
 			using (host h = new host())

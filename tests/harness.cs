@@ -93,11 +93,16 @@ namespace mtelnet.tests
 		/// <summary>Starts the window with this host set, so that it connects by itself.</summary>
 		public Form1 connect(Form1 form)
 		{
+			accept(() => harness.start(form, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port));
+			return form;
+		}
+
+		public void accept(Action connect)
+		{
 			var accepted = listener.AcceptSocketAsync();
-			harness.start(form, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+			connect();
 			harness.pump(() => accepted.IsCompleted);
 			peer = accepted.Result;
-			return form;
 		}
 
 		public void send(string data)
