@@ -50,12 +50,11 @@ namespace mtelnet
 				return;
 			}
 			client = c;
-			stream = c.GetStream();
+			NetworkStream s = stream = c.GetStream();
 			m_show_message("Connected to " + host);
 			byte[] buffer = new byte[4096];
 			try
 			{
-				NetworkStream s = c.GetStream();
 				int n;
 				while ((n = s.Read(buffer, 0, buffer.Length)) > 0)
 				{
