@@ -395,6 +395,7 @@ namespace mtelnet
                             return false;
                         }
                         iac_mode = true;
+                        iac_manner = 0;
                     }
                     else if (ch == TN_DM)
                     {
@@ -407,7 +408,8 @@ namespace mtelnet
                     }
                     else
                     {
-                        // Any other byte is taken as the option for the last stored verb.
+                        // Any other byte is the option for the verb after this IAC; a command
+                        // without one (NOP, GA, AYT) is dropped.
                         iac_mode = false;
                         switch (iac_manner)
                         {

@@ -430,7 +430,7 @@ namespace mtelnet
 									this.p_xcor++;
 								} while (this.tab_tabel[this.p_xcor] != 0 && this.p_xcor < this.m_form.vt_width);
 							}
-							if (this.tab_tabel[this.p_xcor] == 0) {
+							if (this.p_xcor >= this.tab_tabel.Length || this.tab_tabel[this.p_xcor] == 0) {
 								// タブストップの位置まで移動した場合
 							}
 							else {
@@ -1265,6 +1265,10 @@ namespace mtelnet
 					break;
 				case '@':
 					calc_pn();
+					if (pn_real[0] == 0)
+					{
+						pn_real[0] = 1;
+					}
 					for (tempxcor = 0; tempxcor < pn_real[0] && tempxcor < m_form.vt_width; tempxcor++)
 					{
 						m_form.insertchar(ycor, xcor);
@@ -1588,7 +1592,7 @@ namespace mtelnet
 					calc_pn();
 					if (origin)
 					{
-						ycor = Math.Min(pn_real[0], m_form.vt_height) - 1 + top;
+						ycor = Math.Min(Math.Max(pn_real[0], 1), m_form.vt_height) - 1 + top;
 					}
 					else
 					{
@@ -1962,7 +1966,7 @@ namespace mtelnet
 					if (pn_real_count <= 1)
 					{
 						pn_real_count = 2;
-						pn_real[0] = 1;
+						pn_real[0] = Math.Max(pn_real[0], 1);
 						pn_real[1] = m_form.vt_height;
 					}
 					if (pn_real_count == 1)
@@ -2063,7 +2067,7 @@ namespace mtelnet
 					break;
 				case 'X': // ECH
 					calc_pn();
-					tempxcor = (int) pn_real[0];
+					tempxcor = Math.Max((int) pn_real[0], 1);
 					save_attrib = m_form.get_attrib();
 					m_form.set_attr_normal();
 					for (i = xcor; tempxcor > 0 && i <= (m_form.vt_width); i++, tempxcor--)

@@ -53,6 +53,9 @@ namespace mtelnet.tests
 				Assert.False(form.param_echo);
 				h.send(IAC + DO + "\u0063" + IAC + WILL + "\u0063");
 				h.expect(IAC + WONT + "\u0063" + IAC + DONT + "\u0063");
+				// Go ahead has no option and no answer.
+				h.send(IAC + "\u00f9\u001b[5n");
+				h.expect("\u001b[0n");
 			}
 		}
 

@@ -19,6 +19,9 @@ namespace mtelnet.tests
 			string screen = "shown".PadRight(80) + "\r\n" + "after".PadRight(80) + "\r\n"
 				+ string.Concat(Enumerable.Repeat(new string(' ', 80) + "\r\n", 22));
 			Assert.Equal("printed\r\nline two\r\n" + screen, File.ReadAllText(aux));
+			// A tab past the screen's width keeps the column.
+			harness.feed(form, "\u001b[5i" + new string('-', 140) + "\t.\r\n\u001b[4i");
+			Assert.EndsWith(screen + new string('-', 140) + ".\r\n", File.ReadAllText(aux));
 			File.Delete(aux);
 		}
 

@@ -50,10 +50,13 @@ namespace mtelnet.tests
 			Assert.Equal("1\n\n3\n4\n5", harness.screen(form).TrimEnd());
 			harness.feed(form, "\u001b[2M\u001b[r");
 			Assert.Equal("1\n4\n\n\n5", harness.screen(form).TrimEnd());
-			harness.feed(form, "\u001b[1;1Habcdef\u001b[1;3H\u001b[2@");
-			Assert.Equal("ab  cdef", harness.row(form, 1));
+			harness.feed(form, "\u001b[1;1Habcdef\u001b[1;3H\u001b[2@\u001b[@");
+			Assert.Equal("ab   cdef", harness.row(form, 1));
 			harness.feed(form, "\u001b[1;1H\u001b[3P\u001b[4hX\u001b[4l");
-			Assert.Equal("X cdef", harness.row(form, 1));
+			Assert.Equal("X  cdef", harness.row(form, 1));
+			// In origin mode the cursor's home is the region's first row.
+			harness.feed(form, "\u001b[3;5r\u001b[?6h\u001b[Ho\u001b[?6l\u001b[r");
+			Assert.Equal("o", harness.row(form, 3));
 		}
 
 		[Fact]
