@@ -24,11 +24,6 @@ namespace mtelnet
         const int GW_HWNDNEXT = 2;
         const int GW_HWNDPREV = 3;
 
-        /// <summary>
-        /// Same value as SW_MINIMIZE; this is the command Minimize passes to ShowWindow.
-        /// </summary>
-        const int SW_MINIMIZED = 6;
-
         [DllImport("coredll.dll", CharSet = CharSet.Auto)]
         static extern bool ShowWindow(IntPtr hwnd, int nCmdShow);
 
@@ -43,7 +38,7 @@ namespace mtelnet
             ff.ControlBox = true;
             ff.MinimizeBox = true;
             ff.MaximizeBox = true;
-            ShowWindow(ff.Handle, SW_MINIMIZED);
+            ShowWindow(ff.Handle, SW_MINIMIZE);
         }
     }
 }
