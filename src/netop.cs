@@ -28,9 +28,6 @@ namespace mtelnet
         private const int TN_STATUS = 5;
         private const int TN_TIMING_MARK = 6;
 
-        /// <summary>
-        /// 250 is also the SB command code, which the terminal-type reply relies on.
-        /// </summary>
         private const int TELNET_NOPTIONS = 250;
         private const int TN_TERMTYPE = 24;
 
@@ -79,7 +76,7 @@ namespace mtelnet
         public netop(Form1 form)
         {
             this.m_form = form;
-            for (int i = 0; i < (int)IAC; i++)
+            for (int i = 0; i < IAC; i++)
             {
                 telnet_local[i] = false;
                 telnet_remote[i] = false;
@@ -131,7 +128,7 @@ namespace mtelnet
             // Replies from the shown callers send only the first three bytes: IAC, verb, option.
             byte[] answer = new byte[6];
 
-            answer[0] = (byte)(255);  // for (byte)IAC);
+            answer[0] = IAC;
             answer[1] = opcode;
             answer[2] = ch;
             answer[3] = (byte)' ';
@@ -248,10 +245,10 @@ namespace mtelnet
                                 // 24 IS V T 1 0 0 IAC SE.
                                 byte[] answer = new byte[4 + len + 2];
 
-                                answer[0] = (byte)(255);  // for (byte)IAC);
-                                answer[1] = TELNET_NOPTIONS; // for (byte)250;
+                                answer[0] = IAC;
+                                answer[1] = SB;
                                 answer[2] = TN_TERMTYPE;
-                                answer[3] = 0;
+                                answer[3] = IS;
 
                                 for (i = 0; i < len; i++)
                                 {
@@ -260,8 +257,8 @@ namespace mtelnet
                                 }
                                 // answer[4+i]は文字列の次
 
-                                answer[4 + len] = (byte)(255);  // for (byte)IAC;
-                                answer[4 + len + 1] = (byte)SE;
+                                answer[4 + len] = IAC;
+                                answer[4 + len + 1] = SE;
                                 send_to_net(answer, 6 + len);
                                 if (negotiate_display)
                                 {
