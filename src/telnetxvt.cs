@@ -355,7 +355,7 @@ namespace mtelnet
 					// エスケープシーケンスをパススルーする。
 					switch ((int) ch)
 					{
-						case 27:
+						case ESC:
 							this.pp_bufmode = 1;
 							break;
 						case '[':
@@ -536,28 +536,28 @@ namespace mtelnet
 			}
 			switch (stateevent)
 			{
-				case 0:
+				case STATE_NORMAL:
 					check_normal(ch);
 					break;
-				case 1:
+				case STATE_ESC:
 					check_esc(ch);
 					break;
-				case 3:
+				case STATE_FILLSCRN:
 					check_fillscrn(ch);
 					break;
-				case 4:
+				case STATE_G0SET:
 					check_g0set(ch);
 					break;
-				case 5:
+				case STATE_G1SET:
 					check_g1set(ch);
 					break;
-				case 2:
+				case STATE_ESC_BRACKET:
 					check_escbracket(ch);
 					break;
-				case 6:
+				case STATE_ESC_CURSOR:
 					check_esc_cursor(ch);
 					break;
-				case 7:
+				case STATE_ESC_KEYS:
 					check_esc_keys(ch);
 					break;
 			}
@@ -663,14 +663,14 @@ namespace mtelnet
 						response_data[i] = (byte)'\0';
 						response = true;
 						break;
-					case 008: // BS
+					case BS:
 						if (xcor > 1)
 						{
 							xcor--;
 						}
 						set_peger();
 						break;
-					case 010: // LF
+					case LF:
 						if (ycor == bottom)
 						{
 							m_form.scroll_up(1, top, bottom);
@@ -681,11 +681,11 @@ namespace mtelnet
 						}
 						set_peger();
 						break;
-					case 013: // CR
+					case CR:
 						xcor = 1;
 						set_peger();
 						break;
-					case 009: // HT
+					case TAB: // HT
 						if (xcor < m_form.vt_width)
 						{
 							do
@@ -697,19 +697,19 @@ namespace mtelnet
 						}
 						set_peger();
 						break;
-					case 027: // ESC
+					case ESC:
 						stateevent = STATE_ESC;
 						sec_response_flag = false;
 						questmark = false;
 						break;
-					case 007: // BEL
+					case BELL:
 						if (m_form.param_bell) beep_error();
 						break;
-					case 014: // CTRLN - shift out
+					case CTRLN: // shift out
 						chrmode = g1;
 						g0last  = false;
 						break;
-					case 015: // CTRLO - shift in
+					case CTRLO: // shift in
 						chrmode = g0;
 						g0last  = true;
 						break;
