@@ -207,7 +207,7 @@ namespace mtelnet
 			{
 				cmd = "X[" + dat;
 				buffer = StrToByteArray(cmd);
-				buffer[0] = (byte)ESC;
+				buffer[0] = ESC;
 			}
 			else
 			{
@@ -383,14 +383,14 @@ namespace mtelnet
 								switch (pp_bufmode)
 								{
 									case 1:
-										do_raw_print((byte)ESC);
+										do_raw_print(ESC);
 										break;
 									case 2:
-										do_raw_print((byte)ESC);
+										do_raw_print(ESC);
 										do_raw_print((byte)'[');
 										break;
 									case 3:
-										do_raw_print((byte)ESC);
+										do_raw_print(ESC);
 										do_raw_print((byte)'[');
 										do_raw_print((byte)'4');
 										break;
@@ -399,7 +399,7 @@ namespace mtelnet
 										break;
 								}
 								this.pp_bufmode = 0;
-								this.do_raw_print((byte)ch);
+								this.do_raw_print(ch);
 							}
 							break;
 					}
@@ -491,11 +491,11 @@ namespace mtelnet
 									switch (this.pp_bufmode)
 									{
 										case 1:
-											this.ppbuf[this.p_xcor] = (byte) ESC;
+											this.ppbuf[this.p_xcor] = ESC;
 											if (this.p_xcor < 190) { this.p_xcor++; }
 											break;
 										case 2:
-											this.ppbuf[this.p_xcor] = (byte) ESC;
+											this.ppbuf[this.p_xcor] = ESC;
 											if (this.p_xcor < 190)
 											{
 												this.p_xcor++;
@@ -504,7 +504,7 @@ namespace mtelnet
 											if (this.p_xcor < 190) { this.p_xcor++; }
 											break;
 										case 3:
-											this.ppbuf[this.p_xcor] = (byte) ESC;
+											this.ppbuf[this.p_xcor] = ESC;
 											if (this.p_xcor < 190)
 											{
 												this.p_xcor++;
@@ -525,7 +525,7 @@ namespace mtelnet
 											break;
 									}
 									this.pp_bufmode = 0;
-									this.ppbuf[this.p_xcor] = (byte) ch;
+									this.ppbuf[this.p_xcor] = ch;
 									if (this.p_xcor < 190) { this.p_xcor++; }
 								}
 							}
@@ -631,12 +631,12 @@ namespace mtelnet
 				if (chrmode != 0)
 				{
 					m_form.set_attr_grafik(true);
-					m_form.ramwrite((byte) ch, ycor, xcor);
+					m_form.ramwrite(ch, ycor, xcor);
 					m_form.set_attr_grafik(false);
 				}
 				else
 				{
-					m_form.ramwrite((byte) ch, ycor, xcor);
+					m_form.ramwrite(ch, ycor, xcor);
 				}
 				if (xcor < m_form.vt_width)
 				{
@@ -932,7 +932,7 @@ namespace mtelnet
 						int i = xcor;
 						for (; i <= m_form.vt_width; i++)
 						{
-							m_form.ramwrite((byte) 32, ycor, i);
+							m_form.ramwrite(32, ycor, i);
 						}
 						i = ycor + 1;
 						for (; i <= m_form.vt_height; i++)
@@ -947,7 +947,7 @@ namespace mtelnet
 						int i = xcor;
 						for (; i <= m_form.vt_width; i++)
 						{
-							m_form.ramwrite((byte) 32, ycor, i);
+							m_form.ramwrite(32, ycor, i);
 						}
 					}
 					break;
@@ -1125,7 +1125,7 @@ namespace mtelnet
 				}
 				else if (pn[i] >= '0' && pn[i] <= '9')
 				{
-					int digit = (int)(pn[i]-(byte)'0');
+					int digit = pn[i] - '0';
 					if (temp > (int.MaxValue - digit) / 10)
 					{
 						temp = int.MaxValue;
@@ -1153,8 +1153,8 @@ namespace mtelnet
 				pn[pncount] = ch;
 				if ((++pncount) > 1)
 				{
-					ycor = (int) pn[0] - 31;
-					xcor = (int) pn[1] - 31;
+					ycor = pn[0] - 31;
+					xcor = pn[1] - 31;
 					if (ycor > m_form.vt_height)
 					{
 						ycor = m_form.vt_height;
@@ -1281,7 +1281,7 @@ namespace mtelnet
 					{
 						break;
 					}
-					tempxcor = (int) pn_real[0];
+					tempxcor = pn_real[0];
 					if (tempxcor == 0)
 					{
 						tempxcor = 1;
@@ -1310,7 +1310,7 @@ namespace mtelnet
 					{
 						break;
 					}
-					tempxcor = (int) pn_real[0];
+					tempxcor = pn_real[0];
 					if (tempxcor == 0)
 					{
 						tempxcor = 1;
@@ -1341,7 +1341,7 @@ namespace mtelnet
 					calc_pn();
 					if (pn_real_count == 1)
 					{
-						tempxcor = (int) pn_real[0];
+						tempxcor = pn_real[0];
 						if (tempxcor == 0)
 						{
 							tempxcor = 1;
@@ -1362,7 +1362,7 @@ namespace mtelnet
 					calc_pn();
 					if (pn_real_count == 1)
 					{
-						tempxcor = (int)pn_real[0];
+						tempxcor = pn_real[0];
 						if (tempxcor == 0)
 						{
 							tempxcor = 1;
@@ -1511,7 +1511,7 @@ namespace mtelnet
 					break;
 				case 'L':
 					calc_pn();
-					tempxcor = (int) pn_real[0];
+					tempxcor = pn_real[0];
 					if (tempxcor == 0)
 					{
 						tempxcor = 1;
@@ -1537,7 +1537,7 @@ namespace mtelnet
 					break;
 				case 'M':
 					calc_pn();
-					tempxcor = (int) pn_real[0];
+					tempxcor = pn_real[0];
 					if (tempxcor == 0)
 					{
 						tempxcor = 1;
@@ -2067,7 +2067,7 @@ namespace mtelnet
 					break;
 				case 'X': // ECH
 					calc_pn();
-					tempxcor = Math.Max((int) pn_real[0], 1);
+					tempxcor = Math.Max(pn_real[0], 1);
 					save_attrib = m_form.get_attrib();
 					m_form.set_attr_normal();
 					for (i = xcor; tempxcor > 0 && i <= (m_form.vt_width); i++, tempxcor--)
