@@ -130,17 +130,16 @@ namespace mtelnet
 				encoding = System.Text.Encoding.GetEncoding(m_form.param_encoding);
 				return encoding.GetBytes(str);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				try
 				{
 					encoding = System.Text.Encoding.GetEncoding(0);
 					return encoding.GetBytes(str);
 				}
-				catch (Exception ex2)
+				catch (Exception)
 				{
-					byte[] barr = { (byte) '?' };
-					return barr;
+					return new byte[] { (byte) '?' };
 				}
 			}
 		}
@@ -157,14 +156,14 @@ namespace mtelnet
 				encoding = System.Text.Encoding.GetEncoding(m_form.param_encoding);
 				return encoding.GetString(barr, index, length);
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 				try
 				{
 					encoding = System.Text.Encoding.GetEncoding(0);
 					return encoding.GetString(barr, index, length);
 				}
-				catch (Exception ex2)
+				catch (Exception)
 				{
 					return "?";
 				}
