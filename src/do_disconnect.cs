@@ -8,11 +8,11 @@ using System.Net.Sockets;
 namespace mtelnet
 {
     /// <summary>
-    /// Callback signatures; terminal_data and logrwloga take a buffer with a start index and byte
+    /// Callback signatures; terminal_data and log_data take a buffer with a start index and byte
     /// count.
     /// </summary>
     public delegate void do_disconnect();
-    public delegate void logrwloga(string s, byte[] dat, int index, int len);
+    public delegate void log_data(string s, byte[] dat, int index, int len);
     public delegate void tcp_fail();
     public delegate void show_message(string sNewMessage);
     public delegate void terminal_data(byte[] ary, int index, int len);

@@ -14,17 +14,17 @@ namespace mtelnet
 		private tcp_fail m_tcp_fail;
 		private do_disconnect m_do_disconnect;
 		private show_message m_show_message;
-		private logrwloga m_logrwloga;
+		private log_data m_log_data;
 		private TcpClient client;
 		private NetworkStream stream;
 
-		public mytcp(terminal_data data, tcp_fail fail, do_disconnect disconnected, show_message message, logrwloga log)
+		public mytcp(terminal_data data, tcp_fail fail, do_disconnect disconnected, show_message message, log_data log)
 		{
 			m_terminal_data = data;
 			m_tcp_fail = fail;
 			m_do_disconnect = disconnected;
 			m_show_message = message;
-			m_logrwloga = log;
+			m_log_data = log;
 		}
 
 		public void connect(string host, int port)
@@ -58,7 +58,7 @@ namespace mtelnet
 				int n;
 				while ((n = s.Read(buffer, 0, buffer.Length)) > 0)
 				{
-					m_logrwloga("recv", buffer, 0, n);
+					m_log_data("recv", buffer, 0, n);
 					m_terminal_data(buffer, 0, n);
 				}
 			}
@@ -74,7 +74,7 @@ namespace mtelnet
 		{
 			NetworkStream s = stream;
 			if (s == null) return;
-			m_logrwloga("send", ary, 0, size);
+			m_log_data("send", ary, 0, size);
 			try
 			{
 				s.Write(ary, 0, size);
