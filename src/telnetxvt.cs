@@ -198,7 +198,7 @@ namespace mtelnet
 			aux_port.Write(dat, 0, nLength);
 		}
 
-		private byte[] StrToByteArray2(String dat)
+		private byte[] CsiToByteArray(String dat)
 		{
 			String cmd;
 			byte[] buffer;
@@ -1859,22 +1859,22 @@ namespace mtelnet
 					if (sec_response_flag)
 					{
 						sec_response_flag = false;
-						response_data = StrToByteArray2(">1;1;0c");
+						response_data = CsiToByteArray(">1;1;0c");
 						response = true;
 						break;
 					}
-					response_data = StrToByteArray2("?62;1;6c");
+					response_data = CsiToByteArray("?62;1;6c");
 					response = true;
 					break;
 				case 'x':
 					calc_pn();
 					if (pn_real[0] == 0)
 					{
-						response_data = StrToByteArray2("2;1;1;128;128;1;0x");
+						response_data = CsiToByteArray("2;1;1;128;128;1;0x");
 					}
 					else
 					{
-						response_data = StrToByteArray2("3;1;1;128;128;1;0x");
+						response_data = CsiToByteArray("3;1;1;128;128;1;0x");
 					}
 					response = true;
 					break;
@@ -1883,24 +1883,24 @@ namespace mtelnet
 					switch (pn_real[0])
 					{
 						case 5:
-							response_data = StrToByteArray2("0n");
+							response_data = CsiToByteArray("0n");
 							response = true;
 							break;
 						case 6:
-							response_data = StrToByteArray2(ycor + ";" + xcor + "R");
+							response_data = CsiToByteArray(ycor + ";" + xcor + "R");
 							response = true;
 							break;
 						case 15:
 							// No printer available.
-							response_data = StrToByteArray2("?13n");
+							response_data = CsiToByteArray("?13n");
 							response = true;
 							break;
 						case 25:
-							response_data = StrToByteArray2("?21n");
+							response_data = CsiToByteArray("?21n");
 							response = true;
 							break;
 						case 26:
-							response_data = StrToByteArray2("?27;1;0;1n");
+							response_data = CsiToByteArray("?27;1;0;1n");
 							response = true;
 							break;
 					}
