@@ -31,14 +31,14 @@ namespace mtelnet
         /// Makes the form a normal dialog-style window with control boxes first, then minimizes it
         /// through the native call.
         /// </summary>
-        public static void Minimize(Form1 ff)
+        public static void Minimize(Form1 form)
         {
-            ff.FormBorderStyle = FormBorderStyle.FixedDialog;
-            ff.WindowState = FormWindowState.Normal;
-            ff.ControlBox = true;
-            ff.MinimizeBox = true;
-            ff.MaximizeBox = true;
-            ShowWindow(ff.Handle, SW_MINIMIZE);
+            form.FormBorderStyle = FormBorderStyle.FixedDialog;
+            form.WindowState = FormWindowState.Normal;
+            form.ControlBox = true;
+            form.MinimizeBox = true;
+            form.MaximizeBox = true;
+            ShowWindow(form.Handle, SW_MINIMIZE);
         }
     }
 }

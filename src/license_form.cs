@@ -104,10 +104,10 @@ namespace mtelnet
 			this.Text = "license";
 			this.ResumeLayout(false);
 		}
-		public license_form(Form1 xx, optionForm yy)
+		public license_form(Form1 form, optionForm settings)
 		{
-			m_form = xx;
-			m_form_settings = yy;
+			m_form = form;
+			m_form_settings = settings;
 			//
 			// Required for Windows Form Designer support
 			//

@@ -91,9 +91,9 @@ namespace mtelnet
 			Controls.Add(label);
 		}
 
-		public optionForm(Form1 xx)
+		public optionForm(Form1 form)
 		{
-			m_form = xx;
+			m_form = form;
 			InitializeComponent();
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			TopMost = true;
